@@ -103,7 +103,8 @@ namespace MessageArchiverCli
 
             try
             {
-                _dbFunctions = new SqliteDbFunctions(Path.Combine(_messageBackupRootFolder, "messagesdb.db3"));
+                Directory.CreateDirectory(GlobalItems.MessageFolderRoot);
+                _dbFunctions = new SqliteDbFunctions(Path.Combine(GlobalItems.MessageFolderRoot, "messagesdb.db3"));
             }
             catch (Exception e)
             {
@@ -400,6 +401,7 @@ namespace MessageArchiverCli
             CsvReader csv = new CsvReader(tr);
             int recordCount = 0;
             //count lines to track progress bar
+            csv.Read(); //the header line
             while (csv.Read())
             {
                 recordCount++;
