@@ -151,9 +151,9 @@ namespace Calranex.Utility
         private void FrmSplashScreen_Shown(object sender, EventArgs e)
         {
             // The first label ends at 146 and the second at 166, so 148 shows one line and 171
-            // shows both.
+            // shows both; the Cancel button lies below them.
             if (_btnButtonCancel.Visible)
-            { Height = 184; }
+            { Height = _btnButtonCancel.Bottom + 5; }
             else if (ShowSecondLabel)
             { Height = 171; }
             else
