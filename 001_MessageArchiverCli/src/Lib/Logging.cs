@@ -12,6 +12,8 @@ namespace MessageArchiverCli.Lib
     {
         private static readonly object LogLock = new object();
 
+        private static readonly string ProcessName = Process.GetCurrentProcess().ProcessName;
+
         /// <summary>
         /// Lines logged as debug only are written when this is set.
         /// </summary>
@@ -24,7 +26,7 @@ namespace MessageArchiverCli.Lib
         public static string GetCurrentLogFile()
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs",
-                Process.GetCurrentProcess().ProcessName + "_" + DateTime.Now.ToString("yyyy-MM-dd") + ".log");
+                ProcessName + "_" + DateTime.Now.ToString("yyyy-MM-dd") + ".log");
         }
 
         public static void Info(string pMessage, bool debugOnly = false, bool logFileOnly = false)
