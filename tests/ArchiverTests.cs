@@ -182,6 +182,15 @@ namespace Tests
         }
 
         [Fact]
+        public void StopsWhenTheArchiveCannotOpen()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "messagesdb.db3"));
+            string output = Backup("-u carol", out _);
+            Assert.DoesNotContain("Attached to SQLite database", output);
+            Assert.Empty(Files("carol"));
+        }
+
+        [Fact]
         public void FiltersLeaveOutDeletedAndOldMessages()
         {
             Backup("-d false -u alice", out _);

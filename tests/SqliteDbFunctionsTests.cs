@@ -51,10 +51,10 @@ namespace Tests
             using (var old = new SQLiteConnection("Data Source=" + _dbPath + ";Version=3;"))
             {
                 old.Open();
-                new SQLiteCommand("CREATE TABLE messages (fileName VARCHAR(64) PRIMARY KEY, arrivalTime DATETIME, seen BOOLEAN, " +
+                new SQLiteCommand("CREATE TABLE messages (fileName VARCHAR(64) PRIMARY KEY, subject VARCHAR(255), arrivalTime DATETIME, deleted BOOLEAN, seen BOOLEAN, secure BOOLEAN, " +
                                   "FromAddress VARCHAR(255), toAddress TEXT, toAlias VARCHAR(64), callerAni VARCHAR(255), callerName VARCHAR(255), " +
                                   "importance VARCHAR(32), sensitivity VARCHAR(32), duration INT, priority INT, bytes INT);" +
-                                  "INSERT INTO messages VALUES ('a.eml', '2026-11-02 09:15:00', 1, '', '', 'alice', '5551234', '', '', '', 4, 1, 600)", old).ExecuteNonQuery();
+                                  "INSERT INTO messages VALUES ('a.eml', 'Voice message', '2026-11-02 09:15:00', 1, 1, 1, '', '', 'alice', '5551234', '', '', '', 4, 1, 600)", old).ExecuteNonQuery();
             }
             using (var archive = new SqliteDbFunctions(_dbPath))
             {
@@ -62,7 +62,10 @@ namespace Tests
                 archive.AddNewMessage(Message("bob", "a.eml"));
 
                 Assert.Equal(2, archive.GetMessageCount());
-                Assert.Equal("5551234", Assert.Single(archive.GetMessagesForAlias("alice")).CallerAni);
+                MessageDetails kept = Assert.Single(archive.GetMessagesForAlias("alice"));
+                Assert.Equal("5551234", kept.CallerAni);
+                Assert.Equal("Voice message", kept.Subject);
+                Assert.True(kept.Deleted && kept.Secure);
                 Assert.True(archive.AlterMessageTableIfNecessary());
             }
         }

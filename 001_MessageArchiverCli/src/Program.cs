@@ -113,8 +113,8 @@ namespace MessageArchiverCli
                 {
                     Console.WriteLine("Press any key to exit");
                     Console.ReadKey();
-                    return;
                 }
+                return;
             }
             Console.WriteLine("Attached to SQLite database");
 
@@ -281,8 +281,14 @@ namespace MessageArchiverCli
 
         private static bool IsPathValid(string pPath)
         {
-
-            if (string.IsNullOrEmpty(Path.GetFullPath(pPath)))
+            try
+            {
+                if (string.IsNullOrEmpty(Path.GetFullPath(pPath)))
+                {
+                    return false;
+                }
+            }
+            catch (Exception)
             {
                 return false;
             }
@@ -472,6 +478,7 @@ namespace MessageArchiverCli
             catch (Exception e)
             {
                 Logging.Error("(error) Failed opening file in CSV Reader:" + e);
+                tr.Dispose();
                 return false;
             }
 
@@ -482,18 +489,24 @@ namespace MessageArchiverCli
                 if (csv.ReadHeader() == false)
                 {
                     Logging.Error("(error) CSV file does not contain a header line which is required");
+                    csv.Dispose();
+                    tr.Dispose();
                     return false;
                 }
             }
             catch (Exception e)
             {
                 Logging.Error("(error) reading header record:" + e, true, true);
+                csv.Dispose();
+                tr.Dispose();
                 return false;
             }
 
             if (!csv.Context.HeaderRecord.Contains("Alias", StringComparer.CurrentCultureIgnoreCase))
             {
                 Logging.Error("(error) CSV file does not contain a header named 'Alias' which is required.  Make sure there are no spaces.", true, true);
+                csv.Dispose();
+                tr.Dispose();
                 return false;
             }
             csv.Dispose();
@@ -570,7 +583,10 @@ namespace MessageArchiverCli
                 CxN.DatabaseFunctions.FillDataReader(query, out mailboxData, false, mailboxId, startDate);
 
                 if (mailboxData == null || mailboxData.HasRows == false)
+                {
+                    mailboxData?.Dispose();
                     continue;
+                }
                 while (mailboxData.Read())
                 {
                     DateTime.TryParse(mailboxData["creationtime"].ToString(), out var creationTime);

@@ -127,7 +127,12 @@ namespace MessageArchiverCli
                 SQLiteCommand command = new SQLiteCommand(cmd, _connection);
                 command.Parameters.AddWithValue("@toAlias", pAlias);
                 var reader = command.ExecuteReader();
-                if (!reader.HasRows) return returnValue;
+                if (!reader.HasRows)
+                {
+                    reader.Dispose();
+                    command.Dispose();
+                    return returnValue;
+                }
                 while (reader.Read())
                 {
                     var thisMessage = new MessageDetails();
@@ -177,7 +182,12 @@ namespace MessageArchiverCli
             {
                 SQLiteCommand command = new SQLiteCommand(cmd, _connection);
                 var reader = command.ExecuteReader();
-                if (!reader.HasRows) return returnValue;
+                if (!reader.HasRows)
+                {
+                    reader.Dispose();
+                    command.Dispose();
+                    return returnValue;
+                }
                 while (reader.Read())
                 {
                     try
@@ -284,8 +294,11 @@ namespace MessageArchiverCli
                 command = new SQLiteCommand(
                     "INSERT INTO messages2 (" +
                     "filename," +
+                    "subject," +
                     "arrivaltime," +
+                    "deleted," +
                     "seen," +
+                    "secure," +
                     "fromaddress," +
                     "toaddress," +
                     "toalias," +
@@ -298,8 +311,11 @@ namespace MessageArchiverCli
                     "bytes) " +
                     "SELECT " +
                     "filename," +
+                    "subject," +
                     "arrivaltime," +
+                    "deleted," +
                     "seen," +
+                    "secure," +
                     "fromaddress," +
                     "toaddress," +
                     "toalias," +
