@@ -24,6 +24,7 @@ namespace Calranex.Utility
         private Button _btnButtonCancel;
         private Label _labelDisplay;
         private Label _labelDisplay2;
+        private bool _cancelClicked;
         /// <summary>
         /// Only read when the form is shown, where it picks the height; it does not hide the second
         /// label.
@@ -119,7 +120,8 @@ namespace Calranex.Utility
         {
             StartPosition = FormStartPosition.CenterParent;
             InitializeComponent();
-            // Defaults to OK, so a modal caller sees Cancel only after the button is clicked.
+            // Defaults to OK, so a modal caller sees Cancel only after the button is clicked;
+            // ShowDialog clears it, and FormClosing restores it.
             DialogResult = DialogResult.OK;
         }
 
@@ -131,13 +133,21 @@ namespace Calranex.Utility
         private void BtnButtonCancelClick(object sender, EventArgs e)
         {
             // On a modal form, setting DialogResult also closes it.
+            _cancelClicked = true;
             DialogResult = DialogResult.Cancel;
+        }
+
+        private void FrmSplashScreenFormClosing(object sender, FormClosingEventArgs e)
+        {
+            // A modal form closed by code gets Cancel; only the button means Cancel.
+            if (!_cancelClicked)
+            { DialogResult = DialogResult.OK; }
         }
 
         private void FrmSplashScreenLoad(object sender, EventArgs e)
         {
             if (Owner == null)
-            { StartPosition = FormStartPosition.CenterScreen; }
+            { CenterToScreen(); }
             else
             {
                 // Centers horizontally over the owner, for example owner Left 200, Width 800, form
@@ -242,6 +252,7 @@ namespace Calranex.Utility
             Text = "Form1";
             TransparencyKey = Color.White;
             Load += FrmSplashScreenLoad;
+            FormClosing += FrmSplashScreenFormClosing;
             Shown += FrmSplashScreen_Shown;
             ResumeLayout(false);
         }
