@@ -52,6 +52,8 @@ namespace MessageArchiverCli
         private readonly SqliteDbFunctions _dbFunctions;
         private readonly Queue<QueuedMessage> _queue = new Queue<QueuedMessage>();
         private readonly HttpClient _cumi;
+        private string _cumiAlias;
+        private string _cumiUserObjectId;
 
         public bool FinishedProcessingMessages { get; private set; }
 
@@ -175,8 +177,14 @@ namespace MessageArchiverCli
         /// </summary>
         private void SaveOverCumi(QueuedMessage pMessage)
         {
-            string userObjectId = _server.DatabaseFunctions.GetSingleValueFromQuery(
-                "select objectid from unitydirdb:vw_subscriber where fn_tolower(alias) = ?", true, "", pMessage.Alias.ToLower());
+            // The queue holds each alias's messages together, so the user is looked up once per alias.
+            if (_cumiAlias != pMessage.Alias)
+            {
+                _cumiUserObjectId = _server.DatabaseFunctions.GetSingleValueFromQuery(
+                    "select objectid from unitydirdb:vw_subscriber where fn_tolower(alias) = ?", true, "", pMessage.Alias.ToLower());
+                _cumiAlias = pMessage.Alias;
+            }
+            string userObjectId = _cumiUserObjectId;
             string messageUri = "messages/" + Uri.EscapeDataString(pMessage.MessageObjectId);
             string query = "?userobjectid=" + Uri.EscapeDataString(userObjectId);
             XElement xml = XElement.Parse(_cumi.GetStringAsync(messageUri + query).Result);
