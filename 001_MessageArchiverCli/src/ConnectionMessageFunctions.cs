@@ -93,7 +93,7 @@ namespace MessageArchiverCli
         }
 
         /// <summary>The number of messages still queued for download.</summary>
-        public int MailboxesLeftToProcess()
+        public int MessagesLeftToProcess()
         {
             lock (_queue)
             {
@@ -109,11 +109,11 @@ namespace MessageArchiverCli
 
         private void ProcessMessages()
         {
-            int total = MailboxesLeftToProcess();
+            int total = MessagesLeftToProcess();
             int processed = 0;
             ImapClient imap = null;
             string imapAlias = null;
-            while (MailboxesLeftToProcess() > 0)
+            while (MessagesLeftToProcess() > 0)
             {
                 QueuedMessage message;
                 lock (_queue)

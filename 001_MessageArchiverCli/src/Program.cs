@@ -228,7 +228,7 @@ namespace MessageArchiverCli
                 foreach (string s in _aliases)
                 {
                     AddMessagesToBackupForUser(s);
-                    DrawTextProgressBar(ctr, bottom, _messages.MailboxesLeftToProcess());
+                    DrawTextProgressBar(ctr, bottom, _messages.MessagesLeftToProcess());
                     ctr++;
                 }
             }
@@ -245,7 +245,7 @@ namespace MessageArchiverCli
             Logging.Info("Message information collection complete, time lapsed=" + _stopwatch.Elapsed, false, true);
             Console.WriteLine();
             Console.WriteLine("Message information collection complete, time lapsed=" + _stopwatch.Elapsed.ToString("h\\:mm\\:ss\\:ff"));
-            Logging.Info($"Total messages to be backed up:{_messages.MailboxesLeftToProcess()}, estimated MB:{_estimatedMbSize:##,###.00}", false, true);
+            Logging.Info($"Total messages to be backed up:{_messages.MessagesLeftToProcess()}, estimated MB:{_estimatedMbSize:##,###.00}", false, true);
 
 
             if ((_pauseAfterMessageCalculation) & _interactive)
@@ -254,8 +254,8 @@ namespace MessageArchiverCli
                 Console.ReadKey();
             }
             _messages.MessageProcssedEvent += MessagesOnMessageProcssedEvent;
-            Logging.Info($"Messages to be processed:{_messages.MailboxesLeftToProcess()}");
-            if (_messages.MailboxesLeftToProcess() > 0)
+            Logging.Info($"Messages to be processed:{_messages.MessagesLeftToProcess()}");
+            if (_messages.MessagesLeftToProcess() > 0)
             {
                 _stopwatch = Stopwatch.StartNew();
                 _messages.StartProcessingMessages();
@@ -434,7 +434,7 @@ namespace MessageArchiverCli
                     continue;
                 }
                 AddMessagesToBackupForUser(found_alias);
-                DrawTextProgressBar(ctr, recordCount, _messages.MailboxesLeftToProcess());
+                DrawTextProgressBar(ctr, recordCount, _messages.MessagesLeftToProcess());
                 found++;
             }
 
@@ -533,7 +533,7 @@ namespace MessageArchiverCli
             foreach (string s in aliases)
             {
                 AddMessagesToBackupForUser(s);
-                DrawTextProgressBar(ctr, bottom, _messages.MailboxesLeftToProcess());
+                DrawTextProgressBar(ctr, bottom, _messages.MessagesLeftToProcess());
                 ctr++;
             }
 
