@@ -32,11 +32,11 @@ namespace MessageArchiverCli
 
         public delegate void MessageProcessedEventHandler(ConnectionMessageFunctions pFunctions, MessageArgs pMessageArgs);
 
-        public event MessageProcessedEventHandler MessageProcssedEvent;
+        public event MessageProcessedEventHandler MessageProcessedEvent;
 
         public class MessageArgs : EventArgs
         {
-            public int MessagesProcssed { get; set; }
+            public int MessagesProcessed { get; set; }
             public int TotalMessages { get; set; }
         }
 
@@ -144,7 +144,7 @@ namespace MessageArchiverCli
                     Logging.Error($"(error) Failed backing up message {message.MessageObjectId} for {message.Alias}:" + e);
                 }
                 processed++;
-                MessageProcssedEvent?.Invoke(this, new MessageArgs { MessagesProcssed = processed, TotalMessages = total });
+                MessageProcessedEvent?.Invoke(this, new MessageArgs { MessagesProcessed = processed, TotalMessages = total });
             }
             imap?.Dispose();
             FinishedProcessingMessages = true;

@@ -2,7 +2,7 @@ namespace MessageArchiverCli
 {
     public static class GlobalItems
     {
-        public static string CurrentEMLFoldrePath { get; set; }
+        public static string CurrentEMLFolderPath { get; set; }
         public static string CurrentEMLFileName { get; set; }
         public static bool UserCancelationRequested { get; set; }
 

@@ -253,7 +253,7 @@ namespace MessageArchiverCli
                 Console.WriteLine("Pausing after message calculation - press any keey to continue with backup");
                 Console.ReadKey();
             }
-            _messages.MessageProcssedEvent += MessagesOnMessageProcssedEvent;
+            _messages.MessageProcessedEvent += MessagesOnMessageProcessedEvent;
             Logging.Info($"Messages to be processed:{_messages.MessagesLeftToProcess()}");
             if (_messages.MessagesLeftToProcess() > 0)
             {
@@ -322,10 +322,10 @@ namespace MessageArchiverCli
             return true;
         }
 
-        private static void MessagesOnMessageProcssedEvent(ConnectionMessageFunctions pFunctions, ConnectionMessageFunctions.MessageArgs pMessageArgs)
+        private static void MessagesOnMessageProcessedEvent(ConnectionMessageFunctions pFunctions, ConnectionMessageFunctions.MessageArgs pMessageArgs)
         {
 
-            DrawTextProgressBar(pMessageArgs.MessagesProcssed, pMessageArgs.TotalMessages);
+            DrawTextProgressBar(pMessageArgs.MessagesProcessed, pMessageArgs.TotalMessages);
         }
         static void DrawTextProgressBar(int progress, int total, int messagesToBeDownloaded = -1)
         {
