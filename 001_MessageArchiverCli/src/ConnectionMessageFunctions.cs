@@ -184,14 +184,13 @@ namespace MessageArchiverCli
                     "select objectid from unitydirdb:vw_subscriber where fn_tolower(alias) = ?", true, "", pMessage.Alias.ToLower());
                 _cumiAlias = pMessage.Alias;
             }
-            string userObjectId = _cumiUserObjectId;
             string messageUri = "messages/" + Uri.EscapeDataString(pMessage.MessageObjectId);
-            string query = "?userobjectid=" + Uri.EscapeDataString(userObjectId);
+            string query = "?userobjectid=" + Uri.EscapeDataString(_cumiUserObjectId);
             XElement xml = XElement.Parse(_cumi.GetStringAsync(messageUri + query).Result);
             var detail = new MessageDetail
             {
                 RecipientAlias = pMessage.Alias,
-                RecipientObjectId = userObjectId,
+                RecipientObjectId = _cumiUserObjectId,
                 MessageObjectId = (string)xml.Element("MsgId"),
                 SenderSmtpAddress = (string)xml.Element("SenderSmtpAddress"),
                 Subject = (string)xml.Element("Subject"),

@@ -389,7 +389,7 @@ namespace MessageArchiverCli
             }
             else
             {
-                elapsedMilliseconds = ((double) _stopwatch.ElapsedMilliseconds / (double) progress);
+                elapsedMilliseconds = (double) _stopwatch.ElapsedMilliseconds / progress;
             }
 
             return TimeSpan.FromMilliseconds((total - progress) * elapsedMilliseconds).ToString(@"hh\:mm\:ss");
